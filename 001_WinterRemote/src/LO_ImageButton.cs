@@ -29,7 +29,7 @@ namespace WinterRemote
 				// button, which never holds a cue.
 				if (_page >= 0 && _page < Buttons.Pages && _offset >= 0 && _offset <= Buttons.Count - 1)
 				{
-					_imgRef = args[0].ToLower();
+					_imgRef = args[0];
 					_ib = new ImageButton { Aspect = Aspect.AspectFill, BorderWidth = 100 };
 					LayoutView = _ib;
 					_ib.Clicked += HandleImageButton;

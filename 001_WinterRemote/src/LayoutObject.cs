@@ -63,6 +63,7 @@ namespace WinterRemote
                 VerticalTextAlignment = TextAlignment.Center,
                 HorizontalTextAlignment = TextAlignment.Center
             };
+            isHealthy = true;
         }
 
         public override bool Update(bool timeOnly)

@@ -17,7 +17,7 @@ namespace WinterRemote
 		public readonly Grid viewObject;
 		public readonly string Title;
 		public readonly bool isButtonPage;
-		double[] sizes;
+		double[] sizes = { 1 };
 		public PageObject(string title, string layout, List<string> layoutobjects)
 		{
 			Title = title;

@@ -152,7 +152,7 @@ namespace WinterRemote
             if (DoColour)
             {
                 string result = await DisplayActionSheet(cc.Channel + ": New Colour", "Cancel", null, Utils.FlowColours.ToArray());
-                if (result != null && result != "")
+                if (result != null && result != "" && result != "Cancel")
                 {
                     cc.NewColour = new NamedColour(result);
                 }

@@ -12,6 +12,7 @@ namespace WinterRemote
     {
         static bool Running;
         static UdpClient sender;
+        static UdpClient listener;
         internal const int udpPort = 7100;
         internal static IPEndPoint wmEP;
 
@@ -22,11 +23,12 @@ namespace WinterRemote
                 return;
             }
             sender = new UdpClient();
+            listener = new UdpClient(port);
 
             Task.Run(async () =>
             {
                 Running = true;
-                using (UdpClient udpListener = new UdpClient(port))
+                using (UdpClient udpListener = listener)
                 {
                     while (Running)
                     {
@@ -46,6 +48,7 @@ namespace WinterRemote
         internal static void StopListen()
         {
             Running = false;
+            listener.Close();
             sender.Close();
             sender.Dispose();
         }
