@@ -6,8 +6,10 @@ set -eu
 share=$(readlink -f "${1:?usage: smb.sh FOLDER}")
 mkdir -p "$share"
 chmod a+rx "$share"
-if [ -f /tmp/winterremote-smbd.pid ]; then
-    kill "$(cat /tmp/winterremote-smbd.pid)" 2>/dev/null || true
+export PATH="$PATH:/usr/sbin"
+old=$(cat /tmp/winterremote-smbd.pid 2>/dev/null || true)
+if [ -n "$old" ] && [ "$(cat /proc/$old/comm 2>/dev/null)" = smbd ]; then
+    kill "$old"
     sleep 1
 fi
 state=$(mktemp -d /tmp/winterremote-smb.XXXXXX)
