@@ -93,6 +93,7 @@ namespace WinterRemote.Tests
             Assert.Empty(Tap("Page 0"));
             string[] screen = Lines();
             Assert.Equal("[0] button \"Next\" on Red bold", screen[2]);
+            Assert.Equal("[1] button \"Un- assigned\" on DarkGray", screen[3]);
             Assert.Equal("[11] button \"Page 1\" on White", screen.Last());
             Tap("Page 1");
             Assert.Equal("[11] button \"Page 0\" on White", Lines().Last());
@@ -182,6 +183,7 @@ namespace WinterRemote.Tests
         {
             Reset();
             Assert.Equal(new[] { "@wm_echo: current timer set to: show" }, Desk("remote_currenttimer:show"));
+            Assert.Empty(Desk("remote_currenttimer:"));
             Desk("remote_tick:flow,00:04:00|show,01:00:00");
             Assert.Equal("label \"show - 01:00:00\" White on Default", Lines()[0]);
         }
@@ -302,6 +304,11 @@ namespace WinterRemote.Tests
             List<string> missing = Desk("remote_addimage:Gone|smb://127.0.0.1/share/gone.png|0,1,1,1");
             Assert.Contains("@wm_echo: file not found", missing);
             Assert.Equal("@wm_echo: Image Gone not added - unhealthy definition", missing.Last());
+            File.WriteAllText(Path.Combine(share, "notes.png"), "no picture");
+            File.SetUnixFileMode(Path.Combine(share, "notes.png"), File.GetUnixFileMode(file));
+            List<string> notes = Desk("remote_addimage:Notes|smb://127.0.0.1/share/notes.png|0,1,1,1");
+            Assert.Contains("@wm_echo: error decoding image", notes);
+            Assert.Equal("@wm_echo: Image Notes not added - unhealthy definition", notes.Last());
 
             Desk("remote_addpage:Pictures|double|picture,Stage|imagebutton,Stage,0,1", "remote_setpage:Pictures");
             string[] screen = Lines();
@@ -315,6 +322,12 @@ namespace WinterRemote.Tests
             }
             Assert.Equal("[0] image button with a picture of 200x100", screen[3]);
             Assert.Equal(new[] { "@wm_sendcue: %%1" }, Touch(view => view is ImageButton));
+
+            // A picture that the share refuses to a guest never loads: its button shows none.
+            File.Copy(file, Path.Combine(share, "locked.png"), true);
+            File.SetUnixFileMode(Path.Combine(share, "locked.png"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            Desk("remote_addimage:Locked|smb://127.0.0.1/share/locked.png|0,1,1,1", "remote_addpage:Locked|single|imagebutton,Locked,0,1", "remote_setpage:Locked");
+            Assert.Equal("[0] image button without a picture", Lines()[2]);
         }
 
         [Fact]

@@ -182,6 +182,7 @@ namespace WinterRemote
 				{
 					displayButtons[i].Text = "Un- assigned";
 					displayButtons[i].BackgroundColor = Color.DarkGray;
+					displayButtons[i].FontAttributes = FontAttributes.None;
 				}
 				else
 				{

@@ -205,7 +205,7 @@ namespace WinterRemote
             {
                 if(commands.Count==1)
                 {
-                    f(null);
+                    f("");
                 }
                 else
                 {

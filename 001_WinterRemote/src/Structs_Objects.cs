@@ -221,7 +221,7 @@ namespace WinterRemote
                 UDP.SendUdp("@wm_echo: file streamed", UDP.wmEP.Address, UDP.wmEP.Port);
                 await fStream.CopyToAsync(mStream);
                 mStream.Seek(0, SeekOrigin.Begin);
-                IdBitmap = SKBitmap.Decode(mStream);
+                IdBitmap = SKBitmap.Decode(mStream) ?? throw new InvalidDataException();
                 MemStream = new MemoryStream(mStream.ToArray());
                 Loaded = true;
                 UDP.SendUdp("@wm_echo: image load complete", UDP.wmEP.Address, UDP.wmEP.Port);

@@ -258,9 +258,11 @@ namespace WinterRemote.Host
             }
             if (!_loaded.TryGetValue(source, out string size))
             {
-                using (SKBitmap bitmap = SKBitmap.Decode(stream.Stream(CancellationToken.None).Result))
+                // As on Android, a stream source that gives no stream shows no picture.
+                Stream data = stream.Stream(CancellationToken.None).Result;
+                using (SKBitmap bitmap = data == null ? null : SKBitmap.Decode(data))
                 {
-                    size = bitmap == null ? "with an unreadable picture" : "with a picture of " + bitmap.Width + "x" + bitmap.Height;
+                    size = data == null ? "without a picture" : bitmap == null ? "with an unreadable picture" : "with a picture of " + bitmap.Width + "x" + bitmap.Height;
                 }
                 _loaded[source] = size;
             }
