@@ -195,6 +195,10 @@ namespace WinterRemote.Tests
             Desk(Overview, "remote_tick:flow,00:04:00", "remote_addpage:Timers|single|timer,2", "remote_setpage:Timers");
             Assert.Equal(new[] { "label \"red-19:00 (12) - 41 minutes\" Black on #FFFF7F7F", "label \"blue-19:15 (8) - 26 minutes\" Black on #FF7F7FFF",
                 "label \"-- Empty Group --\" Black on LightGray" }, Lines().Skip(2));
+
+            // A group whose colour the app doesn't know is bad data.
+            Desk("remote_overview:15|Red|red-19:00#12,mauve-19:15#8,empty");
+            Assert.Equal("label \"Bad Data (8) - 26 minutes\" Black on LightGray", Lines()[3]);
         }
 
         [Fact]
@@ -230,14 +234,16 @@ namespace WinterRemote.Tests
         public void Job14_ChangeAGroup()
         {
             Reset();
-            Desk(Overview, "remote_addpage:Group|single|chatcontrol,#0,Group", "remote_chat:red-19:00|hi", "remote_setpage:Group");
+            Desk("remote_overview:15|Red,Blue,Mauve|red-19:00#12", "remote_addpage:Group|single|chatcontrol,#0,Group", "remote_chat:red-19:00|hi", "remote_setpage:Group");
             Assert.Empty(Tap("CONFIRM"));
 
             Tap("red");
-            Assert.Equal("choice \"red-19:00: New Colour\" [Red] [Blue] [Green] [Cancel]", Dialog());
+            Assert.Equal("choice \"red-19:00: New Colour\" [Red] [Blue] [Mauve] [Cancel]", Dialog());
             Person("answer Blue");
             Tap("Blue");
             Person("cancel");
+            Tap("Blue");
+            Person("answer Mauve");
             Touch(view => view is TimePicker, "time {0} 20:30");
             Tap("Size: 12");
             Person("answer 5");
@@ -323,11 +329,32 @@ namespace WinterRemote.Tests
             Assert.Equal("[0] image button with a picture of 200x100", screen[3]);
             Assert.Equal(new[] { "@wm_sendcue: %%1" }, Touch(view => view is ImageButton));
 
-            // A picture that the share refuses to a guest never loads: its button shows none.
+            // A picture that the share refuses to a guest is not added: its button shows none. A
+            // second button shows a picture that another has already shown.
             File.Copy(file, Path.Combine(share, "locked.png"), true);
             File.SetUnixFileMode(Path.Combine(share, "locked.png"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            Desk("remote_addimage:Locked|smb://127.0.0.1/share/locked.png|0,1,1,1", "remote_addpage:Locked|single|imagebutton,Locked,0,1", "remote_setpage:Locked");
-            Assert.Equal("[0] image button without a picture", Lines()[2]);
+            Assert.Equal("@wm_echo: Image Locked not added - unhealthy definition", Desk("remote_addimage:Locked|smb://127.0.0.1/share/locked.png|0,1,1,1").Last());
+            Desk("remote_addpage:Locked|double|imagebutton,Locked,0,1|imagebutton,Stage,0,1", "remote_setpage:Locked");
+            Assert.Equal(new[] { "[0] image button without a picture", "[1] image button with a picture of 200x100" }, Lines().Skip(2));
+
+            // Repainting a picture leaves no copy of it behind.
+            using (SKBitmap bitmap = new SKBitmap(2000, 2000))
+            {
+                bitmap.Erase(SKColors.Blue);
+                using (SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+                {
+                    File.WriteAllBytes(Path.Combine(share, "big.png"), png.ToArray());
+                }
+            }
+            File.SetUnixFileMode(Path.Combine(share, "big.png"), File.GetUnixFileMode(file));
+            Desk("remote_addimage:Big|smb://127.0.0.1/share/big.png|0,100,50,30", "remote_addpage:Big|single|picture,Big", "remote_setpage:Big");
+            Lines();
+            long before = Environment.WorkingSet;
+            for (int paint = 0; paint < 20; paint++)
+            {
+                Lines();
+            }
+            Assert.InRange(Environment.WorkingSet - before, long.MinValue, 200000000);
         }
 
         [Fact]

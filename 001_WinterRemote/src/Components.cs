@@ -451,9 +451,8 @@ namespace WinterRemote
                 // Browsing starts at the top of the range.
                 _channelGroupIndex = _maxGroupIndex;
                 // The range must be non-empty and lie within the groups loaded at construction
-                // time. The maximum may equal Flow.Count, which is one past the last entry.
-                // Channel then reads "void" for that index.
-                if (_minGroupIndex >= _maxGroupIndex || _minGroupIndex < 0 || _maxGroupIndex > Utils.Flow.Count)
+                // time, so the maximum must be below Flow.Count.
+                if (_minGroupIndex >= _maxGroupIndex || _minGroupIndex < 0 || _maxGroupIndex >= Utils.Flow.Count)
                 { isHealthy = false; }
                 Description = cmd[2];
             }
@@ -798,7 +797,8 @@ namespace WinterRemote
                 {
                     // The markers are drawn on a copy, so the source bitmap stays free of them and
                     // each repaint starts from the clean image. The previous copy held in bm is
-                    // replaced on every paint.
+                    // released and replaced on every paint.
+                    bm?.Dispose();
                     bm = id.IdBitmap.Copy();
                     SKCanvas gl = new SKCanvas(bm);
                     foreach(ImageBlob blob in id.Blobs)
@@ -833,8 +833,11 @@ namespace WinterRemote
                             float textY = blob.Y - bounds.MidY;
 
                             gl.DrawText(blobString, textX, textY, tp); // remember fontbase is off bottom
+                            bp.Dispose();
+                            tp.Dispose();
                         }
                     }
+                    gl.Dispose();
 
                     // calculate position offset
                     float scale = Math.Max((float)info.Width / id.IdBitmap.Width, (float)info.Height / id.IdBitmap.Height);

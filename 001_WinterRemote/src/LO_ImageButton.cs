@@ -2,6 +2,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.TizenSpecific;
@@ -73,9 +74,9 @@ namespace WinterRemote
             // a later update.
             if(_ib.Source == null && Utils.Images.TryGetValue(_imgRef, out _id))
 			{				
-				// The factory hands back the stored stream itself rather than a fresh one each
-				// time it is called.
-				_ib.Source = ImageSource.FromStream(() => { return _id.MemStream; });
+				// The factory hands back a fresh stream over the stored bytes each time it is
+				// called, as a load reads its stream to the end and closes it.
+				_ib.Source = ImageSource.FromStream(() => { return new MemoryStream(_id.MemStream.ToArray()); });
 			}
 			// Always reports false, whether or not an image was attached.
 			return false;

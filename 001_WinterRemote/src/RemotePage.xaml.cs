@@ -154,7 +154,14 @@ namespace WinterRemote
                 string result = await DisplayActionSheet(cc.Channel + ": New Colour", "Cancel", null, Utils.FlowColours.ToArray());
                 if (result != null && result != "" && result != "Cancel")
                 {
-                    cc.NewColour = new NamedColour(result);
+                    try
+                    {
+                        cc.NewColour = new NamedColour(result);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // A colour name that doesn't convert leaves the staged colour as it was.
+                    }
                 }
             }
             else

@@ -104,13 +104,24 @@ namespace WinterRemote
                 return;
             }
 
+            // Bad data keeps this colour, so views that colour a group can show it.
+            this.Colour = new NamedColour("DarkGray");
             List<string> s = Utils.DivideCommand(flowToken, "#", false);
             if (s.Count == 2 && int.TryParse(s[1], out Size))
             {
                 int i = s[0].IndexOf("-");
                 if (i > 1)
                 {
-                    Colour = new NamedColour(s[0].Substring(0, i));
+                    try
+                    {
+                        Colour = new NamedColour(s[0].Substring(0, i));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        this.ID = "Bad Data";
+                        this.Healthy = false;
+                        return;
+                    }
                     Healthy = TimeSpan.TryParse(s[0].Substring(i + 1), out Time);
                     TimeString = s[0].Substring(i + 1);
                     this.ID = s[0];
@@ -201,27 +212,30 @@ namespace WinterRemote
         async private Task StreamImage (string path)
         {
             UDP.SendUdp("@wm_echo: starting load: " + path, UDP.wmEP.Address, UDP.wmEP.Port);
-            SmbFile imFile = new SmbFile(path);
-            if (!imFile.CanRead())
-            {
-                UDP.SendUdp("@wm_echo: can't read file", UDP.wmEP.Address, UDP.wmEP.Port);
-            }
-            UDP.SendUdp("@wm_echo: smb object " + imFile.Length().ToString(), UDP.wmEP.Address, UDP.wmEP.Port);
-            if (!imFile.Exists() || imFile.IsDirectory())
-            {
-                UDP.SendUdp("@wm_echo: file not found", UDP.wmEP.Address, UDP.wmEP.Port);
-                Healthy = false;
-                return;
-            }
-
             try
             {
+                SmbFile imFile = new SmbFile(path);
+                if (!imFile.CanRead())
+                {
+                    UDP.SendUdp("@wm_echo: can't read file", UDP.wmEP.Address, UDP.wmEP.Port);
+                }
+                UDP.SendUdp("@wm_echo: smb object " + imFile.Length().ToString(), UDP.wmEP.Address, UDP.wmEP.Port);
+                if (!imFile.Exists() || imFile.IsDirectory())
+                {
+                    UDP.SendUdp("@wm_echo: file not found", UDP.wmEP.Address, UDP.wmEP.Port);
+                    Healthy = false;
+                    return;
+                }
+
                 UDP.SendUdp("@wm_echo: file found", UDP.wmEP.Address, UDP.wmEP.Port);
                 fStream = await imFile.GetInputStreamAsync();
                 UDP.SendUdp("@wm_echo: file streamed", UDP.wmEP.Address, UDP.wmEP.Port);
                 await fStream.CopyToAsync(mStream);
                 mStream.Seek(0, SeekOrigin.Begin);
                 IdBitmap = SKBitmap.Decode(mStream) ?? throw new InvalidDataException();
+                // Never drawn on, so a copy of it reads its pixels in place rather than through
+                // a copy that stays until the garbage collector runs.
+                IdBitmap.SetImmutable();
                 MemStream = new MemoryStream(mStream.ToArray());
                 Loaded = true;
                 UDP.SendUdp("@wm_echo: image load complete", UDP.wmEP.Address, UDP.wmEP.Port);
@@ -231,7 +245,7 @@ namespace WinterRemote
                 Healthy = false;
                 UDP.SendUdp("@wm_echo: error decoding image", UDP.wmEP.Address, UDP.wmEP.Port);
             }
-
+            fStream?.Dispose();
         }
         public bool Loaded { get; private set; }
         public bool Healthy { get; private set; }

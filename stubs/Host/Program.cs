@@ -258,9 +258,10 @@ namespace WinterRemote.Host
             }
             if (!_loaded.TryGetValue(source, out string size))
             {
-                // As on Android, a stream source that gives no stream shows no picture.
+                // As on Android, a stream source that gives no stream, or a closed one, shows no
+                // picture.
                 Stream data = stream.Stream(CancellationToken.None).Result;
-                using (SKBitmap bitmap = data == null ? null : SKBitmap.Decode(data))
+                using (SKBitmap bitmap = data == null || !data.CanRead ? null : SKBitmap.Decode(data))
                 {
                     size = data == null ? "without a picture" : bitmap == null ? "with an unreadable picture" : "with a picture of " + bitmap.Width + "x" + bitmap.Height;
                 }

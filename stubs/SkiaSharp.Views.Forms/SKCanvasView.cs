@@ -22,6 +22,7 @@ namespace SkiaSharp.Views.Forms
             using (SKSurface surface = SKSurface.Create(info))
             {
                 PaintSurface?.Invoke(this, new SKPaintSurfaceEventArgs(surface, info));
+                Snapshot?.Dispose();
                 Snapshot = surface.Snapshot();
             }
         }
