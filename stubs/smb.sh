@@ -35,7 +35,7 @@ cat > "$state/smb.conf" <<CONF
     read only = yes
     guest ok = yes
 CONF
-smbd --daemon --no-process-group --configfile="$state/smb.conf"
+setsid smbd --daemon --no-process-group --configfile="$state/smb.conf"
 for i in $(seq 50); do
     if [ -f "$state/smbd.pid" ] && (exec 3<>/dev/tcp/127.0.0.1/445) 2>/dev/null; then
         cp "$state/smbd.pid" /tmp/winterremote-smbd.pid
