@@ -289,16 +289,21 @@ namespace WinterRemote.Tests
         {
             string share = Environment.GetEnvironmentVariable("WINTERREMOTE_SHARE");
             Assert.False(string.IsNullOrEmpty(share), "README's test command starts the SMB share and names its folder in WINTERREMOTE_SHARE");
-            string file = Path.Combine(share, "stage.png");
-            using (SKBitmap bitmap = new SKBitmap(200, 100))
+            // A blue PNG on the share that a guest can read.
+            void Picture(string file, int width, int height)
             {
-                bitmap.Erase(SKColors.Blue);
-                using (SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+                using (SKBitmap bitmap = new SKBitmap(width, height))
                 {
-                    File.WriteAllBytes(file, png.ToArray());
+                    bitmap.Erase(SKColors.Blue);
+                    using (SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+                    {
+                        File.WriteAllBytes(file, png.ToArray());
+                    }
                 }
+                File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
             }
-            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+            string file = Path.Combine(share, "stage.png");
+            Picture(file, 200, 100);
 
             Reset();
             Desk("remote_overview:15|Red|red-19:00#12", "remote_buttoncue:0|1|Go|Red|%%1");
@@ -338,15 +343,7 @@ namespace WinterRemote.Tests
             Assert.Equal(new[] { "[0] image button without a picture", "[1] image button with a picture of 200x100" }, Lines().Skip(2));
 
             // Repainting a picture leaves no copy of it behind.
-            using (SKBitmap bitmap = new SKBitmap(2000, 2000))
-            {
-                bitmap.Erase(SKColors.Blue);
-                using (SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-                {
-                    File.WriteAllBytes(Path.Combine(share, "big.png"), png.ToArray());
-                }
-            }
-            File.SetUnixFileMode(Path.Combine(share, "big.png"), File.GetUnixFileMode(file));
+            Picture(Path.Combine(share, "big.png"), 2000, 2000);
             Desk("remote_addimage:Big|smb://127.0.0.1/share/big.png|0,100,50,30", "remote_addpage:Big|single|picture,Big", "remote_setpage:Big");
             Lines();
             long before = Environment.WorkingSet;
