@@ -20,7 +20,7 @@ namespace WinterRemote
         {
             // Listening on port 7100 starts here and again on resume, because sleep stops it; the
             // desk's replies arrive only while the app is in the foreground.
-            UDP.StartListen(7100);
+            UDP.StartListen(UDP.udpPort);
         }
 
         protected override void OnSleep()
@@ -30,7 +30,7 @@ namespace WinterRemote
 
         protected override void OnResume()
         {
-            UDP.StartListen(7100);
+            UDP.StartListen(UDP.udpPort);
         }
     }
 }

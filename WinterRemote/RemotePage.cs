@@ -205,7 +205,7 @@ namespace WinterRemote
 
             if (UDP.wmEP.Address != ep.Address && commands[0].StartsWith("remote"))
             {
-                UDP.wmEP = new IPEndPoint(ep.Address, 7100);
+                UDP.wmEP = new IPEndPoint(ep.Address, UDP.udpPort);
             }
 
             if (parser.TryGetValue(commands[0], out Func<string, bool> f)) //if it's in the parser list
