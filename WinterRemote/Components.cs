@@ -758,7 +758,7 @@ namespace WinterRemote
             cv.PaintSurface += OnCanvasViewPaintSurface;
 
             idName = parameters;
-            if (!Utils.Images.TryGetValue(idName , out id)){ }
+            Utils.Images.TryGetValue(idName, out id);
 
             LayoutView = cv;
             isHealthy = true;
@@ -789,7 +789,7 @@ namespace WinterRemote
             // canvas stays cleared.
             if (id == null)
             {
-                if (!Utils.Images.TryGetValue(idName, out id)) { }
+                Utils.Images.TryGetValue(idName, out id);
             }
             if (id != null)
             {

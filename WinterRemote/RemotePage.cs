@@ -306,7 +306,7 @@ namespace WinterRemote
                 l2 = Utils.DivideCommand(buttoninfo[0], "|", false);
                 if (l2.Count == 4 && int.TryParse(l2[0], out int page) && int.TryParse(l2[1], out int ii))
                 {
-                    _needSetup = -1; ;
+                    _needSetup = -1;
                     foreach (PageObject p in Utils.Pages)
                     {
                         if (p.isButtonPage && page >= 0 && page < Buttons.Pages && ii >= 0 && ii < Buttons.Count - 1)
