@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.TizenSpecific;
-using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
 
 namespace WinterRemote
 {
