@@ -122,10 +122,10 @@ namespace WinterRemote
                 };
                 Pads[a].Clicked += HandleKeypadButton;
             }
-            (LayoutView as Grid).Children.Add(Pads[0], 0, 0);
-            (LayoutView as Grid).Children.Add(Pads[1], 1, 0);
-            (LayoutView as Grid).Children.Add(Pads[2], 0, 1);
-            (LayoutView as Grid).Children.Add(Pads[3], 1, 1);
+            grid.Children.Add(Pads[0], 0, 0);
+            grid.Children.Add(Pads[1], 1, 0);
+            grid.Children.Add(Pads[2], 0, 1);
+            grid.Children.Add(Pads[3], 1, 1);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace WinterRemote
                 // Minutes already elapsed in the current interval are capped at 10 and subtracted
                 // from each group's wait; with an interval of 15, 4 minutes gone and k = 1, the
                 // second group shows 26 minutes.
-                int minLeft = Math.Min(10, (int)(Utils.FlowTime.Minutes));
+                int minLeft = Math.Min(10, Utils.FlowTime.Minutes);
                 // Group k steps back from ToPoint in the flow, so the timer lists ToPoint,
                 // ToPoint-1 and ToPoint-2; indices outside the flow leave a blank black label.
                 int g = ToPoint - k;

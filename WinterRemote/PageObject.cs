@@ -228,7 +228,7 @@ namespace WinterRemote
 				
 				displayButtons[i].Clicked += HandleButtons;
 				// Cells fill row by row, e.g. with x = 4 index 6 lands in column 2, row 1.
-				g.Children.Add(displayButtons[i], i % x, (int)(Math.Floor((double)i / x)));
+				g.Children.Add(displayButtons[i], i % x, i / x);
 			}
 			PlaceButtons(0, Buttons.Count);
 			return g;
