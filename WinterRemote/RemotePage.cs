@@ -14,7 +14,7 @@ namespace WinterRemote
         int _needReset;
         int _needSetup;
 
-        List<string> l2;
+        List<string> fields;
         PageObject currentPage;
 
         readonly Dictionary<string, Func<string, bool>> parser;
@@ -223,18 +223,18 @@ namespace WinterRemote
 
         public bool RemoteReset(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
+            fields = Utils.DivideCommand(prms, "|", false);
 
-            if (l2.Count == 4 && int.TryParse(l2[1], out int ptrc) && int.TryParse(l2[2], out int cbtnrc) && int.TryParse(l2[3], out int sbtnrc))
+            if (fields.Count == 4 && int.TryParse(fields[1], out int pages) && int.TryParse(fields[2], out int x) && int.TryParse(fields[3], out int y))
             {
                 _needReset = -1;
-                Utils.RemoteName = l2[0];
+                Utils.RemoteName = fields[0];
                 Utils.Pages.Clear();
                 Utils.Images.Clear();
                 pagemenu.Items.Clear();
                 if (Utils.Pages.Count == 0)
                 {
-                    Utils.Pages.Add(new PageObject(ptrc,cbtnrc,sbtnrc));
+                    Utils.Pages.Add(new PageObject(pages,x,y));
                 }
                 if (pagemenu.Items.Count == 0)
                 {
@@ -250,8 +250,8 @@ namespace WinterRemote
 
         bool RemoteSetUIFonts(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 4 && int.TryParse(l2[0], out int s1) && int.TryParse(l2[1], out int s2) && int.TryParse(l2[2], out int s3) && int.TryParse(l2[3], out int s4))
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 4 && int.TryParse(fields[0], out int s1) && int.TryParse(fields[1], out int s2) && int.TryParse(fields[2], out int s3) && int.TryParse(fields[3], out int s4))
             {
                 UIScaleDivisors.SmallFont = s1;
                 UIScaleDivisors.MediumFont = s2;
@@ -265,8 +265,8 @@ namespace WinterRemote
 
         bool RemoteSetUIHeights(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 2 && int.TryParse(l2[0], out int s1) && int.TryParse(l2[1], out int s2))
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 2 && int.TryParse(fields[0], out int s1) && int.TryParse(fields[1], out int s2))
             {
                 UIScaleDivisors.ChatButtonHeight = s1;
                 UIScaleDivisors.DataButtonHeight = s2;
@@ -278,18 +278,18 @@ namespace WinterRemote
 
         bool RemoteButtonCue(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 5 && int.TryParse(l2[0], out int page) && int.TryParse(l2[1], out int ii))
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 5 && int.TryParse(fields[0], out int page) && int.TryParse(fields[1], out int index))
             {
                 _needSetup = -1;
                 foreach (PageObject p in Utils.Pages)
                 {
-                    if (p.isButtonPage && page >= 0 && page < Buttons.Pages && ii >= 0 && ii < Buttons.Count - 1)
+                    if (p.isButtonPage && page >= 0 && page < Buttons.Pages && index >= 0 && index < Buttons.Count - 1)
                     {
-                        Buttons.cueButtons[page, ii] = new CueButton(l2[2], l2[4], l2[3], true);
+                        Buttons.cueButtons[page, index] = new CueButton(fields[2], fields[4], fields[3], true);
                         if (Buttons.CurrentPage == page)
                         {
-                            p.PlaceButtons(ii, ii + 1);
+                            p.PlaceButtons(index, index + 1);
                         }
                     }
                 }
@@ -303,18 +303,18 @@ namespace WinterRemote
             List<string> buttoninfo = Utils.DivideCommand(prms, "::", true);
             if (buttoninfo.Count == 2)
             {
-                l2 = Utils.DivideCommand(buttoninfo[0], "|", false);
-                if (l2.Count == 4 && int.TryParse(l2[0], out int page) && int.TryParse(l2[1], out int ii))
+                fields = Utils.DivideCommand(buttoninfo[0], "|", false);
+                if (fields.Count == 4 && int.TryParse(fields[0], out int page) && int.TryParse(fields[1], out int index))
                 {
                     _needSetup = -1;
                     foreach (PageObject p in Utils.Pages)
                     {
-                        if (p.isButtonPage && page >= 0 && page < Buttons.Pages && ii >= 0 && ii < Buttons.Count - 1)
+                        if (p.isButtonPage && page >= 0 && page < Buttons.Pages && index >= 0 && index < Buttons.Count - 1)
                         {
-                            Buttons.cueButtons[page, ii] = new CueButton(l2[2], buttoninfo[1], l2[3], false);
+                            Buttons.cueButtons[page, index] = new CueButton(fields[2], buttoninfo[1], fields[3], false);
                             if (Buttons.CurrentPage == page)
                             {
-                                p.PlaceButtons(ii, ii + 1);
+                                p.PlaceButtons(index, index + 1);
                             }
                         }
                     }
@@ -327,26 +327,26 @@ namespace WinterRemote
 
         bool RemoteAddPage(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count >= 2)
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count >= 2)
             {
                 _needSetup = -1;
                 List<string> ParseParams = new List<string>();
                 PageObject newPage;
-                for (int i = 2; i < l2.Count; i++)
+                for (int i = 2; i < fields.Count; i++)
                 {
-                    ParseParams.Add(l2[i]);
+                    ParseParams.Add(fields[i]);
                 }
                 foreach (PageObject p in Utils.Pages)
                 {
-                    if (p.Title == l2[0])
+                    if (p.Title == fields[0])
                     {
-                        UDP.SendUdp("@wm_echo: Page already added - " + l2[0], UDP.wmEP.Address, UDP.wmEP.Port);
+                        UDP.SendUdp("@wm_echo: Page already added - " + fields[0], UDP.wmEP.Address, UDP.wmEP.Port);
                         return false;
                     }
                 }
 
-                newPage = new PageObject(l2[0], l2[1], ParseParams);
+                newPage = new PageObject(fields[0], fields[1], ParseParams);
                 if (newPage.isHealthy)
                 {
                     Utils.Pages.Add(newPage);
@@ -368,12 +368,12 @@ namespace WinterRemote
 
         bool RemoteSetPage(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 1)
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 1)
             {
                 foreach (PageObject p in Utils.Pages)
                 {
-                    if (p.Title == l2[0])
+                    if (p.Title == fields[0])
                     {
                         SetPage(Utils.Pages.IndexOf(p));
                     }
@@ -398,19 +398,19 @@ namespace WinterRemote
 
         bool RemoteOverview(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 3 && int.TryParse(l2[0], out int i))
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 3 && int.TryParse(fields[0], out int i))
             {
                 Utils.FlowInterval = i;
-                if (l2[2] != Utils.FlowString)
+                if (fields[2] != Utils.FlowString)
                 {
-                    Utils.FlowString = l2[2];
+                    Utils.FlowString = fields[2];
                     UpdateLayoutObjects(false);
                 }
 
-                if (l2[1] != Utils.FlowColoursString)
+                if (fields[1] != Utils.FlowColoursString)
                 {
-                    Utils.FlowColoursString = l2[1];
+                    Utils.FlowColoursString = fields[1];
                 }
 
                 if (_needReset >= 0)
@@ -446,9 +446,9 @@ namespace WinterRemote
 
         bool RemoteTick(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
+            fields = Utils.DivideCommand(prms, "|", false);
             Utils.Timers[Utils.CurrentTimer.ToLower()] = "Not running";
-            foreach (string s in l2)
+            foreach (string s in fields)
             {
                 List<string> timerString = Utils.DivideCommand(s, ",", false);
                 if (timerString.Count == 2)
@@ -488,16 +488,16 @@ namespace WinterRemote
 
         bool RemoteChat(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if (l2.Count == 2)
+            fields = Utils.DivideCommand(prms, "|", false);
+            if (fields.Count == 2)
             {
-                if (Utils.ChatLogs.TryGetValue(l2[0].ToLower(), out ChatChannel cl))
+                if (Utils.ChatLogs.TryGetValue(fields[0].ToLower(), out ChatChannel cl))
                 {
-                    cl.Text = l2[1];
+                    cl.Text = fields[1];
                 }
                 else
                 {
-                    Utils.ChatLogs.Add(l2[0].ToLower(), new ChatChannel(l2[1]));
+                    Utils.ChatLogs.Add(fields[0].ToLower(), new ChatChannel(fields[1]));
                 }
                 UpdateLayoutObjects(false);
                 return true;
@@ -507,39 +507,39 @@ namespace WinterRemote
 
         bool RemoteAddImage(string prms)
         {
-            l2 = Utils.DivideCommand(prms, "|", false);
-            if(l2.Count >= 2)
+            fields = Utils.DivideCommand(prms, "|", false);
+            if(fields.Count >= 2)
             {
                 _needSetup = -1;
                 List<string> ParseParams = new List<string>();
                 ImageDef newImage;
-                if(l2.Count>=3)
+                if(fields.Count>=3)
                 {
-                    for (int i = 2; i < l2.Count; i++)
+                    for (int i = 2; i < fields.Count; i++)
                     {
-                        ParseParams.Add(l2[i]);
+                        ParseParams.Add(fields[i]);
                     }
                 }
 
-                if(Utils.Images.ContainsKey(l2[0]))
+                if(Utils.Images.ContainsKey(fields[0]))
                 {
-                    UDP.SendUdp("@wm_echo: Image " + l2[0] + " already loaded", UDP.wmEP.Address, UDP.wmEP.Port);
+                    UDP.SendUdp("@wm_echo: Image " + fields[0] + " already loaded", UDP.wmEP.Address, UDP.wmEP.Port);
                     return false;
                 }
 
-                newImage = new ImageDef(l2[0], l2[1], ParseParams);
+                newImage = new ImageDef(fields[0], fields[1], ParseParams);
                 if(newImage.Healthy)
                 {
-                    Utils.Images.Add(l2[0], newImage);
+                    Utils.Images.Add(fields[0], newImage);
                     return true;
                 }
                 else
                 {
-                    UDP.SendUdp("@wm_echo: Image " + l2[0] + " not added - unhealthy definition", UDP.wmEP.Address, UDP.wmEP.Port);
+                    UDP.SendUdp("@wm_echo: Image " + fields[0] + " not added - unhealthy definition", UDP.wmEP.Address, UDP.wmEP.Port);
                     return false;
                 }
             }
-            UDP.SendUdp("@wm_echo: Image " + l2[0] + " not added - bad formatting", UDP.wmEP.Address, UDP.wmEP.Port);
+            UDP.SendUdp("@wm_echo: Image " + fields[0] + " not added - bad formatting", UDP.wmEP.Address, UDP.wmEP.Port);
             return false;
         }
     }
